@@ -34,9 +34,9 @@ internal class Program
             string? detectedProject = null;
             
             if (args.Contains("--project")) {
-                // The value is taken as the next argument, so a trailing "--project" with nothing
-                // after it throws instead of reaching the checks below.
-                project = argList[argList.IndexOf("--project") + 1];
+                // The value is taken as the next argument; a trailing "--project" with nothing
+                // after it gives none, which the checks below refuse.
+                project = argList.ElementAtOrDefault(argList.IndexOf("--project") + 1);
             }
 
             if (args.Contains("--user"))
@@ -147,24 +147,24 @@ internal class Program
             string? soloVal = null;
             
             if (solo && args.Contains("--solo")) {
-                soloVal = argList[argList.IndexOf("--solo") + 1];
+                soloVal = argList.ElementAtOrDefault(argList.IndexOf("--solo") + 1);
             }
 
             bool common = pText.Contains("common");
             string? commonVal = null;
             
             if (common && args.Contains("--common")) {
-                commonVal = argList[argList.IndexOf("--common") + 1];
+                commonVal = argList.ElementAtOrDefault(argList.IndexOf("--common") + 1);
             }
             
             bool layout = pText.Contains("layout");
             string? layoutVal = null;
             
             if (layout && args.Contains("--layout")) {
-                layoutVal = argList[argList.IndexOf("--layout") + 1];
+                layoutVal = argList.ElementAtOrDefault(argList.IndexOf("--layout") + 1);
             }
 
-            Deployment.UpdateDeployment(modPath, project, detectedProject, solo, common, layout, soloVal, commonVal, layoutVal);
+            UserInput.Print(Deployment.UpdateDeployment(modPath, project, detectedProject, solo, common, layout, soloVal, commonVal, layoutVal).ToString());
             
             UserInput.Print($"{Environment.NewLine}Finished project file update.{Environment.NewLine}", true);
             Thread.Sleep(1000);

@@ -33,15 +33,14 @@ by Sam Ortega, based on code by Lee Brandt and Kim Varga
         if (modName != null && tagline != null) {
             // Centres each line in the 43-column banner by left padding only. For example, a
             // tagline of 11 characters gets (43 - 11) / 2 = 16 spaces. Text longer than 43
-            // characters makes the count negative, which the string constructor rejects, so
-            // callers must keep both texts within 43 characters.
-            int width4 = (43 - tagline.Length)/2;
+            // characters gets no padding.
+            int width4 = Math.Max(0, (43 - tagline.Length)/2);
             var s42 = new string(' ', width4) + tagline;
             s4.Add(s42);
         }
 
         if (modName != null) {
-            int width4 = (43 - modName.Length)/2;
+            int width4 = Math.Max(0, (43 - modName.Length)/2);
             var s42 = new string(' ', width4) + modName;
             s4.Add(s42);
         }
@@ -131,6 +130,19 @@ by Sam Ortega, based on code by Lee Brandt and Kim Varga
         }
 
         return input.ToLower();
+    }
+
+    /// <summary>
+    /// Asks for a folder with the folder picker; null when the dialog is cancelled.
+    /// </summary>
+    public static string? PickFolder(string title) {
+        using CommonOpenFileDialog dialog = new();
+        dialog.IsFolderPicker = true;
+        dialog.Title = title;
+
+        return dialog.ShowDialog() == CommonFileDialogResult.Ok && !string.IsNullOrWhiteSpace(dialog.FileName)
+            ? dialog.FileName
+            : null;
     }
 
     public static void EmbedInMod() {
