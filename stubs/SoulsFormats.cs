@@ -179,7 +179,6 @@ public static class Binder
     [Flags]
     public enum FileFlags : byte
     {
-        None = 0,
         Flag1 = 1
     }
 }

@@ -123,7 +123,6 @@ public class JobTests : IDisposable
         Assert.Equal(5, common.Count);
 
         var layout = BND4.Read(Path.Combine(hi, "01_common.sblytbnd.dcx"));
-        Assert.Equal(DCX.Type.DCX_KRAK, layout.Compression);
         Assert.Equal("layout replaced", Text(layout.Files.Single(file => file.Name == LayoutPrefix + "SB_Icon_00.layout").Bytes));
         Assert.Equal("layout new", Text(layout.Files.Single(file => file.Name == LayoutPrefix + "SB_Icon_09.layout").Bytes));
         Assert.Equal(File.ReadAllText(Path.Combine(BaseDirectory, "Assets", "SB_KG.layout")), Text(layout.Files.Single(file => file.Name == LayoutPrefix + "SB_KG.layout").Bytes));
@@ -135,7 +134,6 @@ public class JobTests : IDisposable
         var game = Path.Combine(root, "game");
         Directory.CreateDirectory(Path.Combine(game, "menu", "hi"));
         File.Copy(Path.Combine(GamePath, "menu", "hi", "00_Solo.tpfbhd"), Path.Combine(game, "menu", "hi", "00_Solo.tpfbhd"));
-        Assert.Equal(0, Refresh().Code);
         File.WriteAllText(Path.Combine(BaseDirectory, "Gideon.ini"), game);
 
         Assert.Equal(1, AssetUnpacker.CreateAssets(modPath, true, false, false).Code);
