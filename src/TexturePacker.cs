@@ -53,51 +53,56 @@ public static class TexturePacker
             File.Delete(file);
         }
         
-        // The Oodle handle must be released on every path after this point; this loop has no try
-        // block, so an exception here would leave it held.
+        // The Oodle handle is released in the finally block, also when reading, hashing or writing a
+        // texture throws.
         AssetUnpacker.GrabOodle(out var handle);
 
-        foreach (string file in files)
+        try
         {
-            var tpf = new TPF();
-            var md5 = GetMD5HashFromFile(file);
+            foreach (string file in files)
+            {
+                var tpf = new TPF();
+                var md5 = GetMD5HashFromFile(file);
             
-            var destName = Path.GetFileNameWithoutExtension(file);
+                var destName = Path.GetFileNameWithoutExtension(file);
 
            
-            // Files are compared in directory order, so the first of a group of identical files
-            // becomes the original and the later ones map to it.
-            if(uniqueFiles.Values.Contains(md5))
-            {
-                var previousFileName = uniqueFiles.FirstOrDefault(x => x.Value == md5).Key;
-
-                Console.WriteLine($"{destName} is identical to {previousFileName}, adding to mappings list and not packing texture.");
-                
-                duplicateFiles.TryAdd(destName, previousFileName);
-            }
-            else
-            {
-                byte[] data = File.ReadAllBytes(file);
-
-                // Every texture gets the same format value 102 with no flags.
-                TPF.Texture texture = new TPF.Texture(destName, 102, 0, data);
-                
-                tpf.Textures.Add(texture);
-                
-                var fullTargetPath = $"{targetPath}\\{destName}.tpf.dcx";
-            
-                if(File.Exists(fullTargetPath))
+                // Files are compared in directory order, so the first of a group of identical files
+                // becomes the original and the later ones map to it.
+                if(uniqueFiles.Values.Contains(md5))
                 {
-                    File.Delete(fullTargetPath);
-                }
-            
-                tpf.Write(fullTargetPath, DCX.Type.DCX_KRAK);
+                    var previousFileName = uniqueFiles.FirstOrDefault(x => x.Value == md5).Key;
+
+                    Console.WriteLine($"{destName} is identical to {previousFileName}, adding to mappings list and not packing texture.");
                 
-                uniqueFiles.TryAdd(destName, md5);
+                    duplicateFiles.TryAdd(destName, previousFileName);
+                }
+                else
+                {
+                    byte[] data = File.ReadAllBytes(file);
+
+                    // Every texture gets the same format value 102 with no flags.
+                    TPF.Texture texture = new TPF.Texture(destName, 102, 0, data);
+                
+                    tpf.Textures.Add(texture);
+                
+                    var fullTargetPath = $"{targetPath}\\{destName}.tpf.dcx";
+            
+                    if(File.Exists(fullTargetPath))
+                    {
+                        File.Delete(fullTargetPath);
+                    }
+            
+                    tpf.Write(fullTargetPath, DCX.Type.DCX_KRAK);
+                
+                    uniqueFiles.TryAdd(destName, md5);
+                }
             }
         }
-
-        AssetUnpacker.KillOodle(handle);
+        finally
+        {
+            AssetUnpacker.KillOodle(handle);
+        }
 
         // mappings.ini is written only when duplicates exist; the archive packers treat it as
         // optional.
@@ -522,7 +527,8 @@ public static class TexturePacker
 
             if (layoutFile == null)
             {
-                // These early returns skip the KillOodle calls below.
+                AssetUnpacker.KillOodle(handle);
+
                 return new UserInput.Message
                 {
                     Code = 1,
@@ -534,6 +540,8 @@ public static class TexturePacker
 
             if (!File.Exists(layoutVanillaFile))
             {
+                AssetUnpacker.KillOodle(handle);
+
                 return new UserInput.Message
                 {
                     Code = 1,

@@ -166,23 +166,22 @@ whitespace to form the project folder.
 ");
         string projectName = null;
         string properName = null;
-        // Only the break leaves this loop, because projectName is not assigned until afterwards.
+        // Asks again while the name is blank or leaves no folder name.
         while (string.IsNullOrWhiteSpace(projectName)) {
             var input = InputPrompt("Project name");
             if (!string.IsNullOrWhiteSpace(input)) {
                 properName = input;
-                break;
+                // Removes non-ASCII runs, then all whitespace and the characters that file names
+                // may not hold. For example, "Mön Mod" becomes "MnMod".
+                projectName = new string(System.Text.RegularExpressions.Regex.Replace(properName, @"[^\u0000-\u007F]+", string.Empty).ToCharArray()
+                    .Where(c => !Char.IsWhiteSpace(c) && !Path.GetInvalidFileNameChars().Contains(c))
+                    .ToArray());
+                if (projectName.Length > 0) {
+                    break;
+                }
             }
             Print($"Please provide your project name.");
         }
-
-        // Removes non-ASCII runs, then all whitespace. For example, "Mön Mod" becomes "MnMod".
-        // Because the result has no spaces, it stays a single unquoted argument in the shortcut
-        // below.
-        projectName = new string(System.Text.RegularExpressions.Regex.Replace(properName, @"[^\u0000-\u007F]+", string.Empty).ToCharArray()
-            .Where(c => !Char.IsWhiteSpace(c))
-            .ToArray());
-
 
         Print($@"You have selected the [Project Name]: {properName} (Folder name: {projectName})
         ");
@@ -233,7 +232,9 @@ like menu, chr, map...
             Directory.CreateDirectory(modFolder + $"\\projects\\{projectName}");
 
             var wsh = new WshShell();
-            string path = Path.Combine(modPath, $"Setup UI Images ({properName}).lnk");
+            // The shortcut's name leaves out the characters that file names may not hold.
+            string shortcutName = $"Setup UI Images ({string.Concat(properName.Split(Path.GetInvalidFileNameChars()))})";
+            string path = Path.Combine(modPath, shortcutName + ".lnk");
             // An existing shortcut of the same name is removed first, so running setup again
             // replaces it.
             if (System.IO.File.Exists(path)) {
@@ -246,8 +247,8 @@ like menu, chr, map...
             // exit.
             shortcut.TargetPath = "%COMSPEC%";
             // The batch path is relative, so it resolves from the mod folder that contains the
-            // shortcut.
-            shortcut.Arguments = $@"/C .\menu\deploy\user.bat {projectName}";
+            // shortcut. The project name is quoted, so that characters such as "&" stay in it.
+            shortcut.Arguments = $@"/C .\menu\deploy\user.bat ""{projectName}""";
             shortcut.Save();
 
             Print($@"
@@ -281,13 +282,13 @@ and where you store the raw files that will be bundled with your project:
 ", true);
             Print($@"You may launch Gideon with your created shortcut, or via Gideon.exe from
 your mod folder\menu\deploy to update your archives as needed.
-Launch the ""Setup UI Images ({properName})"" shortcut to try out the process for yourself,
+Launch the ""{shortcutName}"" shortcut to try out the process for yourself,
 and confirm everything works fine.
 ", true);
             Print($@"IMPORTANT: After testing, do NOT release the finished archives with your mod!!
 ONLY the menu\deploy folder, and the shortcut, should be uploaded.
 Gideon will create the archives from the user's game automatically when they run the shortcut.
-Instruct your users to launch the ""Setup UI Images ({properName})"" shortcut before playing.
+Instruct your users to launch the ""{shortcutName}"" shortcut before playing.
 ", true);
         }
         finally {
