@@ -12,7 +12,7 @@ namespace Gideon;
 public static class UserInput
 {
     public static void PrintLogo(string modName = null, string tagline = null) {
-        string s1 = @"===========================================
+        string logo = @"===========================================
    _____ _____ _____  ______ ____  _   _ 
   / ____|_   _|  __ \|  ____/ __ \| \ | |
  | |  __  | | | |  | | |__ | |  | |  \| |
@@ -20,37 +20,37 @@ public static class UserInput
  | |__| |_| |_| |__| | |___| |__| | |\  |
   \_____|_____|_____/|______\____/|_| \_|
 ===========================================";
-        string s2 = $@"  ELDEN RING UI Texture Deployer {System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}
+        string credits = $@"  ELDEN RING UI Texture Deployer {System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}
 by Sam Ortega, based on code by Lee Brandt and Kim Varga
 ===========================================
  Issues: https://issues.example/deployer
 ===========================================";
-        string s3 = @"   Support me: https://support.example/deployer
+        string support = @"   Support me: https://support.example/deployer
 ===========================================";
-        PrintWithDelay(s1.Split("\n"), 65);
-        List<string> s4 = new();
+        PrintWithDelay(logo.Split("\n"), 65);
+        List<string> header = new();
         // The tagline is printed only when a mod name is also given, and it goes above the name.
         if (modName != null && tagline != null) {
             // Centres each line in the 43-column banner by left padding only. For example, a
             // tagline of 11 characters gets (43 - 11) / 2 = 16 spaces. Text longer than 43
             // characters gets no padding.
-            int width4 = Math.Max(0, (43 - tagline.Length)/2);
-            var s42 = new string(' ', width4) + tagline;
-            s4.Add(s42);
+            int padding = Math.Max(0, (43 - tagline.Length)/2);
+            var line = new string(' ', padding) + tagline;
+            header.Add(line);
         }
 
         if (modName != null) {
-            int width4 = Math.Max(0, (43 - modName.Length)/2);
-            var s42 = new string(' ', width4) + modName;
-            s4.Add(s42);
+            int padding = Math.Max(0, (43 - modName.Length)/2);
+            var line = new string(' ', padding) + modName;
+            header.Add(line);
         }
 
-        if (s4.Count > 0) {
-            s4.Add(@"===========================================");
-            PrintWithDelay(s4, 150);
+        if (header.Count > 0) {
+            header.Add(@"===========================================");
+            PrintWithDelay(header, 150);
         }
-        PrintWithDelay(s2.Split("\n"), 350);
-        PrintWithDelay(s3.Split("\n"), 600);
+        PrintWithDelay(credits.Split("\n"), 350);
+        PrintWithDelay(support.Split("\n"), 600);
         Thread.Sleep(1400);
     }
     
@@ -337,17 +337,17 @@ You'll need to run this again if you update the underlying mod, or this Gideon p
         Print($"Unpacking files from the ELDEN RING directory, please wait...\n");
         // Layout files must be unpacked for the PS4 conversion too, even when the project has no
         // layout folder.
-        Message errorMsg = AssetUnpacker.CreateAssets(modPath, solo, common, layout || ps4Convert);
+        Message unpackMsg = AssetUnpacker.CreateAssets(modPath, solo, common, layout || ps4Convert);
 
-        if (errorMsg.Code != 0)
+        if (unpackMsg.Code != 0)
         {
-            MessageBox.Show("Something went wrong during the unpacking process:\n" + errorMsg, "Error",
+            MessageBox.Show("Something went wrong during the unpacking process:\n" + unpackMsg, "Error",
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
         else
         {
-            Print(errorMsg.ToString(), false);
+            Print(unpackMsg.ToString(), false);
         }
 
         // Archives are packed in this order: solo, common, layout, then PS4. The first failure
@@ -406,16 +406,16 @@ You'll need to run this again if you update the underlying mod, or this Gideon p
         if (ps4Convert)
         {
             Print("\n\nApplying PS4 controller layout...", false);
-            var msg01 = TexturePacker.PackPS4IconLayout(modPath);
-            if (msg01.Code != 0)
+            var ps4Msg = TexturePacker.PackPS4IconLayout(modPath);
+            if (ps4Msg.Code != 0)
             {
-                MessageBox.Show("Something went wrong during the PS4 layout process:\n" + msg01, "Error",
+                MessageBox.Show("Something went wrong during the PS4 layout process:\n" + ps4Msg, "Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             else
             {
-                Print(msg01.ToString(), false);
+                Print(ps4Msg.ToString(), false);
             }
         }
 
