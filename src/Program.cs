@@ -120,9 +120,9 @@ internal class Program
 
             detectedProject = project;
             
-            var projectPath2 = modPath + $"\\menu\\deploy\\projects\\{project}";
+            var projectFolder = modPath + $"\\menu\\deploy\\projects\\{project}";
 
-            if(!File.Exists($"{projectPath2}\\project.ini"))
+            if(!File.Exists($"{projectFolder}\\project.ini"))
             {
                 UserInput.PrintLogo(null, null);
                 UserInput.Print($"Gideon could not find the project settings for the supplied project name.{Environment.NewLine}You may have entered the wrong arguments, or there is a technical issue. Please consult the README or open an issue.", true);
@@ -131,33 +131,33 @@ internal class Program
                 return;
             }
 
-            string[] pText = File.ReadAllLines($"{projectPath2}\\project.ini");
+            string[] projectSettings = File.ReadAllLines($"{projectFolder}\\project.ini");
                 
             // Same header rule as in user mode: a first line that is not a keyword is the display
             // name and is dropped from the selections.
-            if(!selections.Contains(pText[0]))
+            if(!selections.Contains(projectSettings[0]))
             {
-                detectedProject = pText[0];
-                pText = pText.Skip(1).ToArray();
+                detectedProject = projectSettings[0];
+                projectSettings = projectSettings.Skip(1).ToArray();
             }
 
             // A section is processed only when project.ini lists it; a matching command-line value
             // is read only for enabled sections.
-            bool solo = pText.Contains("solo");
+            bool solo = projectSettings.Contains("solo");
             string? soloVal = null;
             
             if (solo && args.Contains("--solo")) {
                 soloVal = argList.ElementAtOrDefault(argList.IndexOf("--solo") + 1);
             }
 
-            bool common = pText.Contains("common");
+            bool common = projectSettings.Contains("common");
             string? commonVal = null;
             
             if (common && args.Contains("--common")) {
                 commonVal = argList.ElementAtOrDefault(argList.IndexOf("--common") + 1);
             }
             
-            bool layout = pText.Contains("layout");
+            bool layout = projectSettings.Contains("layout");
             string? layoutVal = null;
             
             if (layout && args.Contains("--layout")) {

@@ -155,11 +155,11 @@ public static class TexturePacker
     /// </summary>
     public static UserInput.Message PackSolo(string modPath, string projectName)
     {
-        var solarchivepath = modPath + "\\menu\\hi\\00_Solo.tpfbhd";
-        var solarchivedatapath = modPath + "\\menu\\hi\\00_Solo.tpfbdt";
+        var soloArchivePath = modPath + "\\menu\\hi\\00_Solo.tpfbhd";
+        var soloArchiveDataPath = modPath + "\\menu\\hi\\00_Solo.tpfbdt";
         var texPath = modPath + $"\\menu\\deploy\\projects\\{projectName}\\solo";
 
-        if (!File.Exists(solarchivepath) || !File.Exists(solarchivedatapath))
+        if (!File.Exists(soloArchivePath) || !File.Exists(soloArchiveDataPath))
         {
             return new UserInput.Message
             {
@@ -218,7 +218,7 @@ public static class TexturePacker
 
         try
         {
-            BXF4 archive = BXF4.Read(solarchivepath, solarchivedatapath);
+            BXF4 archive = BXF4.Read(soloArchivePath, soloArchiveDataPath);
             // New IDs start one past the current highest, e.g. highest 540 gives 541. First()
             // throws on an empty archive.
             int newId = archive.Files.OrderByDescending(item => item.ID).First().ID + 1;
@@ -258,7 +258,7 @@ public static class TexturePacker
                 amountPacked++;
             }
         
-            archive.Write(solarchivepath, solarchivedatapath);
+            archive.Write(soloArchivePath, soloArchiveDataPath);
         }
         catch (Exception wtf)
         {
